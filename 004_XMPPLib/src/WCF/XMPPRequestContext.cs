@@ -1,0 +1,11 @@
+using System.ServiceModel.Channels;
+
+namespace XMPPLib.WCF
+{
+    class XMPPRequestContext
+    {
+        public XMPPRequestContext()
+        {
+        }
+    }
+}
