@@ -419,6 +419,9 @@ namespace LPRCore.Properties
                     BitConverter.GetBytes(CreateDate.UtcTicks),
                 }.SelectMany(b => b));
             }
+            // XmlSerializer writes only properties it can set, so without this no-op setter the
+            // version-2 "instance" attribute would never be written. Reading it changes nothing.
+            set { }
         }
 
         public override void GetStructure(System.Xml.Serialization.XmlAttributeOverrides overrides, int versionnumber)
