@@ -84,27 +84,27 @@ namespace XMPPLib.WCF
             // generic type to TChannel.
             if (typeof(TChannel) == typeof(IDuplexChannel))
             {
-                return (IChannelFactory<TChannel>)(object)new XMPPChannelListener<IDuplexChannel>(this, context);
+                return (IChannelFactory<TChannel>)(object)new XMPPChannelFactory<IDuplexChannel>(this, context);
             }
             else if (typeof(TChannel) == typeof(IDuplexSessionChannel))
             {
-                return (IChannelFactory<TChannel>)(object)new XMPPChannelListener<IDuplexSessionChannel>(this, context);
+                return (IChannelFactory<TChannel>)(object)new XMPPChannelFactory<IDuplexSessionChannel>(this, context);
             }
-            else if (typeof(TChannel) == typeof(IInputChannel))
+            else if (typeof(TChannel) == typeof(IOutputChannel))
             {
-                return (IChannelFactory<TChannel>)(object)new XMPPChannelListener<IOutputChannel>(this, context);
+                return (IChannelFactory<TChannel>)(object)new XMPPChannelFactory<IOutputChannel>(this, context);
             }
-            else if (typeof(TChannel) == typeof(IInputSessionChannel))
+            else if (typeof(TChannel) == typeof(IOutputSessionChannel))
             {
-                return (IChannelFactory<TChannel>)(object)new XMPPChannelListener<IOutputSessionChannel>(this, context);
+                return (IChannelFactory<TChannel>)(object)new XMPPChannelFactory<IOutputSessionChannel>(this, context);
             }
-            else if (typeof(TChannel) == typeof(IReplyChannel))
+            else if (typeof(TChannel) == typeof(IRequestChannel))
             {
-                return (IChannelFactory<TChannel>)(object)new XMPPChannelListener<IRequestChannel>(this, context);
+                return (IChannelFactory<TChannel>)(object)new XMPPChannelFactory<IRequestChannel>(this, context);
             }
-            else if (typeof(TChannel) == typeof(IReplySessionChannel))
+            else if (typeof(TChannel) == typeof(IRequestSessionChannel))
             {
-                return (IChannelFactory<TChannel>)(object)new XMPPChannelListener<IRequestSessionChannel>(this, context);
+                return (IChannelFactory<TChannel>)(object)new XMPPChannelFactory<IRequestSessionChannel>(this, context);
             }
             else
             {

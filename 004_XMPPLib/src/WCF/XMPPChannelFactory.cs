@@ -8,7 +8,7 @@ namespace XMPPLib.WCF
     /// Layered factory: wraps the factory built from the rest of the binding, passes open and close
     /// down to it, and faults when it faults.
     /// </summary>
-    public class XMPPChannelFactory<TChannel> : ChannelFactoryBase
+    public class XMPPChannelFactory<TChannel> : ChannelFactoryBase<TChannel>
         where TChannel : class, IChannel
     {
         private XMPPBindingElement _element;
@@ -51,7 +51,7 @@ namespace XMPPLib.WCF
             return innerChannelFactory.GetProperty<T>();
         }
 
-        protected TChannel OnCreateChannel(System.ServiceModel.EndpointAddress remoteAddress, Uri via)
+        protected override TChannel OnCreateChannel(System.ServiceModel.EndpointAddress remoteAddress, Uri via)
         {
             TChannel channel = innerChannelFactory.CreateChannel(remoteAddress, via);
             // The address scheme must equal "net.xmpp", ignoring case.

@@ -5,7 +5,7 @@ using System.ServiceModel.Dispatcher;
 
 namespace XMPPLib.WCF
 {
-    public class XMPPChannelListener<TChannel> : ChannelListenerBase where TChannel : class, IChannel
+    public class XMPPChannelListener<TChannel> : ChannelListenerBase<TChannel> where TChannel : class, IChannel
     {
         private XMPPBindingElement _element;
         private BindingContext _context;
@@ -49,12 +49,12 @@ namespace XMPPLib.WCF
             Shutdown();
         }
 
-        protected IAsyncResult OnBeginAcceptChannel(TimeSpan timeout, AsyncCallback callback, object state)
+        protected override IAsyncResult OnBeginAcceptChannel(TimeSpan timeout, AsyncCallback callback, object state)
         {
             return innerChannelListener.BeginAcceptChannel(timeout, callback, state);
         }
 
-        protected TChannel OnEndAcceptChannel(IAsyncResult result)
+        protected override TChannel OnEndAcceptChannel(IAsyncResult result)
         {
             var temp = innerChannelListener.EndAcceptChannel(result);
             if (temp == null)
@@ -64,7 +64,7 @@ namespace XMPPLib.WCF
             return (TChannel)(object)new XMPPChannel<TChannel>(this, temp);
         }
 
-        protected TChannel OnAcceptChannel(TimeSpan timeout)
+        protected override TChannel OnAcceptChannel(TimeSpan timeout)
         {
             var temp = innerChannelListener.AcceptChannel(timeout);
             if (temp == null)
