@@ -1,0 +1,7 @@
+namespace LPRCore
+{
+    public enum EventTypeEnum
+    {
+        Debug, Information, Warning, Error, Fatal, Event, Status
+    }
+}
