@@ -356,10 +356,10 @@ namespace XMPPLib
                 {
                     throw;
                 }
-                catch (AccessViolationException)
+                catch (Exception e) when (e is AccessViolationException || e is UnauthorizedAccessException)
                 {
-                    // A state signals a refused login with AccessViolationException; it is
-                    // reported to the peer as not-authorized.
+                    // A state signals a refused login with AccessViolationException (TLS) or
+                    // UnauthorizedAccessException (SASL); it is reported to the peer as not-authorized.
                     client.stream.WriteStreamError(MessageStreamError.StreamErrorSummarys.NotAuthorized);
                     throw new StreamErrorException(MessageStreamError.StreamErrorSummarys.NotAuthorized);
                 }
@@ -450,7 +450,7 @@ namespace XMPPLib
                         {
                             MessageStreamFeatures output = new MessageStreamFeatures()
                             {
-                                SSL = UseSSL == SSLUses.Never ? null : new MessageTLSStart() { ForceSSL = (UseSSL == SSLUses.Always) },
+                                SSL = UseSSL == SSLUses.Never || SSLneg.sslstate == states.StateSSLServer.SSLState.SSL ? null : new MessageTLSStart() { ForceSSL = (UseSSL == SSLUses.Always) },
                                 CompressionMechanisms = null,
                                 SASLMechanisms = null,
                             };
