@@ -101,21 +101,22 @@ namespace XMPPLib
             {
                 try
                 {
-                    foreach (IPAddress ip in Dns.GetHostAddresses(host))
+                    // Each address of the host in turn; the last one's failure is thrown.
+                    IPAddress[] addresses = Dns.GetHostAddresses(host);
+                    for (int i = 0; socket == null; i++)
                     {
-                        socket = new Socket(ip.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+                        var s = new Socket(addresses[i].AddressFamily, SocketType.Stream, ProtocolType.Tcp);
                         try
                         {
-                            socket.Connect(ip, port);
-                            break;
+                            s.Connect(addresses[i], port);
+                            socket = s;
                         }
                         catch (SocketException)
                         {
-                            socket.Close();
-                            socket = null;
+                            s.Close();
+                            if (i + 1 == addresses.Length) throw;
                         }
                     }
-                    if (socket == null) throw new DisconnectedException();
                     socket.NoDelay = true;
                     SetKeepAliveValues(socket, true, 15000u, 15000u);
 

@@ -168,6 +168,7 @@ namespace Tests.XMPPLib
         [InlineData(AuthMethods.PLAIN, "wrong")]
         [InlineData(AuthMethods.DIGEST_MD5, "wrong")]
         [InlineData(AuthMethods.SCRAM_SHA_1, "wrong")]
+        [InlineData(AuthMethods.DIGEST_MD5, null)]
         [InlineData(AuthMethods.GSSAPI, null)]
         public void RefusedLoginFailsBothSides(AuthMethods method, string password)
         {

@@ -264,6 +264,8 @@ namespace XMPPLib.auth
                 newcred.AuthzID = authzid;
                 {
                     XMPPCredential passwordcred = client.DoCredentialsValidate(GetServerAuthCredentialTypes(AuthMethods.DIGEST_MD5), newcred);
+                    if (passwordcred == null)
+                        throw new UnauthorizedAccessException();
 
                     // char-val = username + ":" + passwd
                     // a1-h = MD5( char-val )
