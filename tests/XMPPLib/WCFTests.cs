@@ -134,6 +134,8 @@ namespace XMPPLib.Tests
             Assert.Equal("hello", await server);
             factory.Close(Timeout);
             listener.Close(Timeout);
+            // Closing the listener closes the inner transport's port.
+            Assert.Throws<SocketException>(() => new TcpClient().Connect(IPAddress.Loopback, port));
         }
 
         [Fact]

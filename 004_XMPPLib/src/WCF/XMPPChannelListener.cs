@@ -47,6 +47,7 @@ namespace XMPPLib.WCF
         protected override void OnAbort()
         {
             Shutdown();
+            innerChannelListener.Abort();
         }
 
         protected override IAsyncResult OnBeginAcceptChannel(TimeSpan timeout, AsyncCallback callback, object state)
@@ -87,6 +88,7 @@ namespace XMPPLib.WCF
         protected override void OnClose(TimeSpan timeout)
         {
             Shutdown();
+            innerChannelListener.Close(timeout);
         }
 
         internal void OnCurrentChannelClosed(object sender, EventArgs e)
