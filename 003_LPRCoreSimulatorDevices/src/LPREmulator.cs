@@ -366,11 +366,11 @@ namespace LPRCore.Simulator.Devices
 						discoverclient.Disconnect(false);
                         discoverclient.Shutdown(SocketShutdown.Both);
                     }
-					discoverclient.Close();
 				}
 				catch (SocketException)
 				{
 				}
+				discoverclient.Close();
 				discoverclient = null;
 			}
 		}
@@ -386,11 +386,11 @@ namespace LPRCore.Simulator.Devices
 						client.Disconnect(false);
                         client.Shutdown(SocketShutdown.Both);
                     }
-					client.Close();
 				}
 				catch (SocketException)
 				{
 				}
+				client.Close();
 				client = null;
 			}
 		}
