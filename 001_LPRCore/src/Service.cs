@@ -118,7 +118,7 @@ namespace LPRCore
                 }
                 lock (iModules)
                 {
-                    iModules.Add((Module)serializer.Deserialize(element.CreateReader()));
+                    iModules.Add((Module)serializer.Deserialize(XmlReader.Create(element.CreateReader(), new XmlReaderSettings())));
                 }
             }
 

@@ -23,6 +23,7 @@ namespace LPRCore.Simulator.Devices
     [XmlInclude(typeof(ModifierPlateList))]
     [XmlInclude(typeof(ModifierSiteList))]
     [XmlInclude(typeof(ModifierSiteDB))]
+    [XmlInclude(typeof(ModifierGPSList))]
     [XmlInclude(typeof(ModifierGPSMovement))]
     [XmlInclude(typeof(ModifierTimestamp))]
     [XmlInclude(typeof(ModifierWriteRate))]
@@ -128,7 +129,7 @@ namespace LPRCore.Simulator.Devices
             {
                 throw new InvalidDataException("ModifierSiteList must have at least 1 site.");
             }
-            i = 0;
+            i = -1;
         }
 
         public override Site GetSite()
@@ -215,7 +216,7 @@ namespace LPRCore.Simulator.Devices
             // DataType is forced to "site" on the caller's query object as well, so the configured
             // Query is changed in place.
             query.DataType = "site";
-            i = 0;
+            i = -1;
             // The database is queried once at start, and later changes to the sites are not seen
             // until Initialize runs again.
             var continuation = iBuffer.BufferQuery(query);
@@ -300,7 +301,7 @@ namespace LPRCore.Simulator.Devices
             {
                 throw new InvalidDataException("ModifierGPSList must have at least 1 gps.");
             }
-            i = 0;
+            i = -1;
             this.parent = parent;
         }
 
@@ -417,7 +418,7 @@ namespace LPRCore.Simulator.Devices
         {
             // The heading is measured from the raw degree differences without a cosine correction
             // for latitude.
-            double direction = Math.Atan2(g2.Longitude - g1.Longitude, g2.Latitude - g1.Latitude);
+            double direction = Math.Atan2(g2.Latitude - g1.Latitude, g2.Longitude - g1.Longitude);
             return new VelocityInformation
             {
                 EastVelocity = (float)(Math.Cos(direction) * speed),
@@ -950,7 +951,7 @@ namespace LPRCore.Simulator.Devices
             {
                 throw new InvalidDataException("ModifierPlateList must have at least 1 plate.");
             }
-            i = 0;
+            i = -1;
         }
 
         public override PlateState GetPlate()

@@ -217,9 +217,9 @@ namespace LPRCore.Simulator.Devices
                     var r2 = r1 + TimeSpan.FromSeconds(1);
                     while (((!IsStopping) && (r2 > DateTime.Now)))
                     {
-                        // Keeps refilling the queue until it is full; Add may still block if
-                        // workers fall behind.
-                        while (outputQueue.Count < outputQueue.BoundedCapacity)
+                        // Tops the queue up to full once per pass, so workers that keep up do
+                        // not hold the clock still; Add may still block if workers fall behind.
+                        for (int room = outputQueue.BoundedCapacity - outputQueue.Count; room > 0; room--)
                         {
                             if (index >= iScripts[scriptindex].Items.Count)
                             {
@@ -274,6 +274,9 @@ namespace LPRCore.Simulator.Devices
             }
             catch (EndOfStreamException)
             {
+                // The workers take what is still queued before the simulation counts as finished.
+                outputQueue.CompleteAdding();
+                System.Threading.SpinWait.SpinUntil(() => outputQueue.IsCompleted || IsStopping);
                 WriteSimLog("Simulation finished.");
             }
             catch (TargetInvocationException tie)
