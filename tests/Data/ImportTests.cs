@@ -60,6 +60,14 @@ namespace Tests.Data
             string script = "BEGIN { FS = \",\" } { print $2 \"|\" $1 \"|\" $3 } # " + Guid.NewGuid();
             AwkFormat format = new AwkFormat("csv", @"^(?<State>[^|]*)\|(?<Plate>[^|]*)\|(?<Camera>.*)$", "State=CA;Source=import", null, script);
             HashSet<string> before = new HashSet<string>(Directory.GetFiles(Path.GetTempPath()));
+            // The awk program as AwkFormat unpacks it (other files in the temp folder may be programs too).
+            byte[] awk;
+            using (Stream resource = typeof(AwkFormat).Assembly.GetManifestResourceStream("LPRCore.LPR.Importer.nawk.exe"))
+            using (MemoryStream copy = new MemoryStream())
+            {
+                resource.CopyTo(copy);
+                awk = copy.ToArray();
+            }
 
             List<Dictionary<string, object>> rows;
             using (StreamReader input = new StreamReader(new MemoryStream(Encoding.ASCII.GetBytes("ABC123,NY,Lane1\nXYZ9,,Lane2\n"))))
@@ -68,7 +76,7 @@ namespace Tests.Data
             Assert.Equal(new[] { "ABC123|NY|Lane1|import", "XYZ9|CA|Lane2|import" }.Take(taken),
                 rows.Select(r => string.Join("|", r["Plate"], r["State"], r["Camera"], r["Source"])));
             Assert.DoesNotContain(Directory.GetFiles(Path.GetTempPath()).Except(before),
-                file => { try { string text = File.ReadAllText(file); return text.StartsWith("MZ") || text == script; } catch (IOException) { return false; } });
+                file => { try { byte[] data = File.ReadAllBytes(file); return data.SequenceEqual(awk) || Encoding.ASCII.GetString(data) == script; } catch (IOException) { return false; } });
         }
 
         [Fact]
