@@ -38,6 +38,7 @@ namespace SimulatorTests
 
         static SimulatorTests()
         {
+            AppDomain.CurrentDomain.DomainUnload += (sender, e) => Directory.Delete(Dir, true);
             Directory.CreateDirectory(Path.Combine(Dir, "bw"));
             Directory.CreateDirectory(Path.Combine(Dir, "color"));
             using (var b = new Bitmap(20, 10)) b.Save(Path.Combine(Dir, "bw", "a.jpg"), ImageFormat.Jpeg);
