@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -8,17 +9,34 @@ using LPRCore.Protocols.Con2Ltba;
 namespace Tests.Emulator
 {
 	/// <summary>
-	/// A host of the emulated camera: sends commands to TCP 127.0.0.1:1002 in packets and joins the
-	/// camera's packets back into replies; every read waits at most the given timeout.
+	/// A host of the emulated camera: sends commands to TCP port 1002 of Camera in packets and joins
+	/// the camera's packets back into replies; every read waits at most the given timeout.
 	/// </summary>
 	public class EmulatorClient : IDisposable
 	{
 		readonly Socket iSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+		static int iCameras;
+
+		/// <summary>
+		/// The loopback address of the camera last named by NextCamera.
+		/// </summary>
+		public static IPAddress Camera { get; private set; }
+
+		/// <summary>
+		/// A loopback address of its own for each camera a test starts, so that neither another
+		/// camera on this machine's ports 1002 and 2001 nor the last test's sockets stand in its way.
+		/// </summary>
+		public static string NextCamera()
+		{
+			int pid = Process.GetCurrentProcess().Id;
+			Camera = new IPAddress(new byte[] { 127, (byte)(pid >> 8), (byte)pid, (byte)++iCameras });
+			return Camera.ToString();
+		}
 
 		public EmulatorClient(int timeout = 5000)
 		{
-			if (!iSocket.BeginConnect(IPAddress.Loopback, 1002, null, null).AsyncWaitHandle.WaitOne(timeout) || !iSocket.Connected)
-				throw new TimeoutException("No camera on 127.0.0.1:1002.");
+			if (!iSocket.BeginConnect(Camera, 1002, null, null).AsyncWaitHandle.WaitOne(timeout) || !iSocket.Connected)
+				throw new TimeoutException("No camera on " + Camera + ":1002.");
 			iSocket.ReceiveTimeout = timeout;
 		}
 
@@ -77,7 +95,7 @@ namespace Tests.Emulator
 		}
 
 		/// <summary>
-		/// Sends a discovery datagram to UDP 127.0.0.1:2001 and returns the text after its first 74
+		/// Sends a discovery datagram to UDP port 2001 of Camera and returns the text after its first 74
 		/// bytes, up to the closing zero.
 		/// </summary>
 		public static string Discover(byte[] request, int timeout = 5000)
@@ -85,7 +103,7 @@ namespace Tests.Emulator
 			using (var udp = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp) { ReceiveTimeout = timeout })
 			{
 				udp.Bind(new IPEndPoint(IPAddress.Loopback, 0));
-				udp.SendTo(request, new IPEndPoint(IPAddress.Loopback, 2001));
+				udp.SendTo(request, new IPEndPoint(Camera, 2001));
 				byte[] answer = new byte[10240];
 				int length = udp.Receive(answer);
 				return Encoding.UTF8.GetString(answer, 74, length - 74).TrimEnd('\0');

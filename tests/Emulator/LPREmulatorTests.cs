@@ -16,8 +16,8 @@ using Xunit;
 namespace Tests.Emulator
 {
 	/// <summary>
-	/// The emulated camera on TCP 1002 and UDP 2001 of 127.0.0.1; the tests share the ports, so they
-	/// run one after another.
+	/// The emulated camera on TCP 1002 and UDP 2001 of a loopback address; the tests run one after
+	/// another.
 	/// </summary>
 	[Collection("Emulator ports")]
 	public class LPREmulatorTests
@@ -37,7 +37,7 @@ namespace Tests.Emulator
 				"<Module xsi:type='VehicleSimulator' Name='Simulator'><Script><Items><lpr:read><lpr:Confidence>90</lpr:Confidence><lpr:Speed>50</lpr:Speed></lpr:read></Items>" +
 				"<Modifiers><Modifier xsi:type='ModifierTimestamp' /><Modifier xsi:type='ModifierWriteRate'><MaxWriteRate>5</MaxWriteRate></Modifier>" +
 				"<Modifier xsi:type='ModifierPlateRandom' /><Modifier xsi:type='CameraAD3FG' /></Modifiers></Script><OnCompletion>Restart</OnCompletion><JobCount>1</JobCount></Module>" +
-				"<Module xsi:type='LPREmulator' Name='Camera'><Address>127.0.0.1</Address></Module><Connection From='Simulator.Plates' To='Camera.Plate' /></LPRCore>");
+				"<Module xsi:type='LPREmulator' Name='Camera'><Address>" + EmulatorClient.NextCamera() + "</Address></Module><Connection From='Simulator.Plates' To='Camera.Plate' /></LPRCore>");
 			var output = new StringBuilder();
 			var psi = new ProcessStartInfo("mono", "\"" + new Uri(typeof(Service).Assembly.CodeBase).LocalPath + "\" \"" + config + "\"")
 			{
@@ -75,7 +75,7 @@ namespace Tests.Emulator
 						var request = Enumerable.Repeat((byte)'?', 80).ToArray();
 						var camera = XDocument.Parse(EmulatorClient.Discover(request)).Root;
 						Assert.Equal("CameraXML", camera.Name.LocalName);
-						Assert.Equal("127.0.0.1", camera.Descendants("Item").Single(i => (string)i.Attribute("Name") == "MWP Server").Attribute("Value").Value);
+						Assert.Equal(EmulatorClient.Camera.ToString(), camera.Descendants("Item").Single(i => (string)i.Attribute("Name") == "MWP Server").Attribute("Value").Value);
 
 						// Stopped while a host is connected and after a discovery: both workers must end.
 						Process.Start("kill", "-INT " + p.Id).WaitForExit();
@@ -100,7 +100,7 @@ namespace Tests.Emulator
 		static void Run(string settings, Action<EmulatorClient, OutputPin> body)
 		{
 			var serializer = new XmlSerializer(typeof(Module), null, new[] { typeof(LPREmulator) }, new XmlRootAttribute("Module"), null);
-			var camera = (LPREmulator)serializer.Deserialize(new StringReader("<Module " + Xsi + " xsi:type='LPREmulator' Name='Camera'><Address>127.0.0.1</Address>" + settings + "</Module>"));
+			var camera = (LPREmulator)serializer.Deserialize(new StringReader("<Module " + Xsi + " xsi:type='LPREmulator' Name='Camera'><Address>" + EmulatorClient.NextCamera() + "</Address>" + settings + "</Module>"));
 			var plates = new OutputPin();
 			plates.Connect(camera.InputPins["Plate"]);
 			camera.Start();
