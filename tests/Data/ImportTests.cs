@@ -52,12 +52,12 @@ namespace Tests.Data
         }
 
         [Theory(Timeout = 30000)]
-        [InlineData(int.MaxValue)]
-        [InlineData(1)]
-        public async System.Threading.Tasks.Task AwkFormatRewritesLinesAndLeavesNoTempFiles(int taken)
+        [InlineData(int.MaxValue, 1)]
+        [InlineData(1, 70000)]
+        public async System.Threading.Tasks.Task AwkFormatRewritesLinesAndLeavesNoTempFiles(int taken, int repeats)
         {
             await System.Threading.Tasks.Task.Yield();
-            string script = "BEGIN { FS = \",\" } { print $2 \"|\" $1 \"|\" $3 } # " + Guid.NewGuid();
+            string script = "BEGIN { FS = \",\" } { print $2 \"|\" toupper($1) \"|\" $3 } # " + Guid.NewGuid();
             AwkFormat format = new AwkFormat("csv", @"^(?<State>[^|]*)\|(?<Plate>[^|]*)\|(?<Camera>.*)$", "State=CA;Source=import", null, script);
             HashSet<string> before = new HashSet<string>(Directory.GetFiles(Path.GetTempPath()));
             // The awk program as AwkFormat unpacks it (other files in the temp folder may be programs too).
@@ -70,10 +70,13 @@ namespace Tests.Data
             }
 
             List<Dictionary<string, object>> rows;
-            using (StreamReader input = new StreamReader(new MemoryStream(Encoding.ASCII.GetBytes("ABC123,NY,Lane1\nXYZ9,,Lane2\n"))))
+            // A windows-1252 letter reaches toupper, and 70000 repeats overfill the pipe buffers
+            // before the caller stops.
+            string text = string.Concat(Enumerable.Repeat("ABC123,NY,Lane1\nmü 55,,Lane2\nxyz9,OR,Lane3\n", repeats));
+            using (StreamReader input = new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes(text))))
                 rows = format.Execute(input).Take(taken).ToList();
 
-            Assert.Equal(new[] { "ABC123|NY|Lane1|import", "XYZ9|CA|Lane2|import" }.Take(taken),
+            Assert.Equal(new[] { "ABC123|NY|Lane1|import", "Mü 55|CA|Lane2|import", "XYZ9|OR|Lane3|import" }.Take(taken),
                 rows.Select(r => string.Join("|", r["Plate"], r["State"], r["Camera"], r["Source"])));
             Assert.DoesNotContain(Directory.GetFiles(Path.GetTempPath()).Except(before),
                 file => { try { byte[] data = File.ReadAllBytes(file); return data.SequenceEqual(awk) || Encoding.ASCII.GetString(data) == script; } catch (IOException) { return false; } });

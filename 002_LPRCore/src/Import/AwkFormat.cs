@@ -128,7 +128,7 @@ namespace LPRCore.Import
 							{
 								inputthread.Wait();
 							}
-							catch (OperationCanceledException) { }
+							catch (AggregateException ex) when (ex.InnerException is OperationCanceledException || ex.InnerException is IOException) { }
 						}
 					}
 				}
