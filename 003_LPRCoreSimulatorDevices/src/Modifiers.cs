@@ -635,8 +635,14 @@ namespace LPRCore.Simulator.Devices
         /// </summary>
         [Category("Image Attributes")]
         [Description("The JPEG quality in generated images.")]
-        public long JpegQuality { get { return iJpegQuality; } set { iJpegQuality = value; } }
+        public long JpegQuality { get { return iJpegQuality; } set { iJpegQuality = value; parameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, value); } }
         private long iJpegQuality = 25;
+
+        /// <summary>
+        /// libgdiplus cannot draw text on several threads at once, so every instance draws one at
+        /// a time.
+        /// </summary>
+        private static readonly object drawLock = new object();
 
         /// <summary>
         /// The width of the generated image.
@@ -673,8 +679,8 @@ namespace LPRCore.Simulator.Devices
         public CameraCustom()
         {
             parameters = new EncoderParameters(1);
-            // The JPEG quality is fixed at 25 here when the object is built.
-            parameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, 25L);
+            // The default quality; setting JpegQuality replaces it.
+            parameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, iJpegQuality);
             // The encoder is null if the system has no JPEG codec.
             encoder = ImageCodecInfo.GetImageEncoders().FirstOrDefault(e => e.MimeType == "image/jpeg");
         }
@@ -682,6 +688,7 @@ namespace LPRCore.Simulator.Devices
         public override byte[] GetOverviewImage(Read read)
         {
             // The overview canvas is a fixed 752x288, regardless of the configured overview size.
+            lock (drawLock)
             using (Image overview = new Bitmap(752, 288))
             {
                 using (Graphics g = Graphics.FromImage(overview))
@@ -707,6 +714,7 @@ namespace LPRCore.Simulator.Devices
             int y2 = y / 2;
             const int width = 300;
             const int height = 115;
+            lock (drawLock)
             using (Image img = new Bitmap(x, y))
             {
                 using (Graphics g = System.Drawing.Graphics.FromImage(img))
@@ -788,6 +796,7 @@ namespace LPRCore.Simulator.Devices
 
             // Live frames use the overview dimensions, and the coordinates assume a frame of about
             // 640x480.
+            lock (drawLock)
             using (Image img = new Bitmap(ImageOverviewWidth, ImageOverviewHeight))
             {
                 using (Graphics g = System.Drawing.Graphics.FromImage(img))

@@ -66,12 +66,15 @@ namespace LPRCore.Simulator.Devices
         }
 
         private BlockingCollection<Tuple<Script, IDableObject>> outputQueue = null;
+        // Items added to the queue and not yet through their modifiers and pins.
+        private int pending;
 
         protected override void Initialize()
         {
             // Bounded at twice the job count so the producer stays only a little ahead of the
             // workers.
             outputQueue = new BlockingCollection<Tuple<Script, IDableObject>>(JobCount * 2);
+            pending = 0;
             if (iScripts.Count == 0) { throw new InvalidOperationException("Must have a least one script."); }
         }
 
@@ -248,6 +251,7 @@ namespace LPRCore.Simulator.Devices
                             // Items are cloned so workers can stamp IDs and times without changing
                             // the script's templates.
                             var o = iScripts[scriptindex].Items[index++].Clone() as IDableObject;
+                            Interlocked.Increment(ref pending);
                             outputQueue.Add(new Tuple<Script, IDableObject>(iScripts[scriptindex], o));
                         }
 
@@ -274,9 +278,10 @@ namespace LPRCore.Simulator.Devices
             }
             catch (EndOfStreamException)
             {
-                // The workers take what is still queued before the simulation counts as finished.
+                // The workers take what is still queued, and take it through its modifiers and
+                // pins, before the simulation counts as finished.
                 outputQueue.CompleteAdding();
-                System.Threading.SpinWait.SpinUntil(() => outputQueue.IsCompleted || IsStopping);
+                System.Threading.SpinWait.SpinUntil(() => pending == 0 || IsStopping);
                 WriteSimLog("Simulation finished.");
             }
             catch (TargetInvocationException tie)
@@ -340,6 +345,7 @@ namespace LPRCore.Simulator.Devices
                         Trigger.Invoke(true, ((Snapshot)item).Class, (item.Speed != null) ? (int)item.Speed.Value : -1);
                     }
                     Plates.Invoke(input.Item2);
+                    Interlocked.Decrement(ref pending);
                 }
                 catch (EndOfStreamException)
                 {

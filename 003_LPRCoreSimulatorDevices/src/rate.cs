@@ -15,7 +15,8 @@ namespace LPRCore.Simulator.Devices
     public abstract class ModifierRate : Modifier
     {
         /// <summary>
-        /// Running sum of the per-minute multipliers; entry i is the sum of minutes 0 through i.
+        /// Running sum of the per-minute multipliers; entry i is the sum of the minutes before i, so
+        /// the last entry is the daily sum.
         /// </summary>
         protected double[] iProfileMultipliersCumlative;
 
@@ -40,7 +41,7 @@ namespace LPRCore.Simulator.Devices
             if ((iProfileMultipliers.Count != 0) && (iProfileMultipliers.Count != 1440)) { throw new InvalidOperationException("Profile must contain 1440 entries."); }
             this.parent = parent;
             double aggregate = 0;
-            iProfileMultipliersCumlative = iProfileMultipliers.Select(p => aggregate += p).ToArray();
+            iProfileMultipliersCumlative = new double[] { 0 }.Concat(iProfileMultipliers.Select(p => aggregate += p)).ToArray();
         }
 
         /// <summary>

@@ -103,6 +103,14 @@ namespace SimulatorTests
             }
         }
 
+        [Fact]
+        public void CameraCustomEncodesAtItsJpegQuality()
+        {
+            VehicleSimulator sim;
+            Func<int, int> size = quality => ((Read)Run(Script(Abc + "<Modifier xsi:type='CameraAD3FG'><JpegQuality>" + quality + "</JpegQuality></Modifier>"), 1, out sim)[0]).ImageData.Length;
+            Assert.True(size(5) < size(90));
+        }
+
         [Theory]
         [InlineData(Plates + "<RepeatItems>false</RepeatItems></Modifier>", 3, "CCC333")]
         [InlineData(Db + "<RepeatItems>false</RepeatItems></Modifier>", 2, "Cam South")]
@@ -153,6 +161,17 @@ namespace SimulatorTests
             Assert.InRange(items.Count / (double)seconds.Count, 15, 25);
         }
 
+        [Fact]
+        public void ProfileRateFollowsTheMultiplierOfEachMinute()
+        {
+            // Three reads a simulated second, doubled in minute 10:00: minute 10:01 asks for 180.
+            VehicleSimulator sim;
+            string profile = "<ProfileMultipliers>" + string.Concat(Enumerable.Range(0, 1440).Select(m => m == 600 ? "<m>2</m>" : "<m>1</m>")) + "</ProfileMultipliers>";
+            var items = Run(Script("<Modifier xsi:type='ModifierTimestamp'><StartTimeStamp>2020-01-02T10:00:50</StartTimeStamp><StopTimeStamp>2020-01-02T10:02:10</StopTimeStamp></Modifier>"
+                + "<Modifier xsi:type='ModifierCaptureRate'><MaxCaptureRate>3</MaxCaptureRate>" + profile + "</Modifier>", "<lpr:read />"), -1, out sim);
+            Assert.InRange(items.Count(i => ((Read)i).TimeStamp.ToString("HH:mm") == "10:01"), 170, 190);
+        }
+
         [Theory]
         [InlineData("<OnCompletion>Wait</OnCompletion>", "Must have a least one script.")]
         [InlineData("<Modifier xsi:type='ModifierPlateList' />", "ModifierPlateList must have at least 1 plate.")]
@@ -178,15 +197,15 @@ namespace SimulatorTests
             Assert.Empty(items ?? new List<IDableObject>());
         }
 
-        [Fact]
-        public async System.Threading.Tasks.Task LPRCoreRunsTheSimulatorIntoAModuleUntilShutdown()
+        /// <summary>
+        /// Runs LPRCore on a configuration of the simulator's body with its pins connected to an
+        /// ItemProbe; returns what it printed once it exits with 0.
+        /// </summary>
+        private static async System.Threading.Tasks.Task<string> RunLPRCore(string name, string simulator)
         {
-            string config = Path.Combine(Dir, "shutdown.xml");
+            string config = Path.Combine(Dir, name + ".xml");
             File.WriteAllText(config, "<LPRCore xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance' xmlns:lpr='valnovel:lprcore'><CompatibilityOverride Plugin='Tests' Version='2.0.0.0' />"
-                + "<Module xsi:type='ItemProbe' Name='Probe' /><Module xsi:type='VehicleSimulator' Name='Sim'>"
-                + Script("<Modifier xsi:type='ModifierWriteRate'><MaxWriteRate>100</MaxWriteRate></Modifier><Modifier xsi:type='ImageModifierSingle'><Plate>AQID</Plate><Overview>AQIDBA==</Overview></Modifier>",
-                    "<lpr:read><lpr:Plate>A</lpr:Plate><lpr:Class>car</lpr:Class><lpr:Speed>42.7</lpr:Speed></lpr:read><lpr:read><lpr:Plate>B</lpr:Plate></lpr:read>", false)
-                + "<OnCompletion>Shutdown</OnCompletion><JobCount>1</JobCount></Module>"
+                + "<Module xsi:type='ItemProbe' Name='Probe' /><Module xsi:type='VehicleSimulator' Name='Sim'>" + simulator + "</Module>"
                 + "<Connection From='Sim.Plates' To='Probe.Plates' /><Connection From='Sim.Trigger' To='Probe.Trigger' /></LPRCore>");
             var psi = new ProcessStartInfo("mono", "\"" + new Uri(typeof(Service).Assembly.CodeBase).LocalPath + "\" \"" + config + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
             using (var p = Process.Start(psi))
@@ -196,8 +215,28 @@ namespace SimulatorTests
                 if (!exited) p.Kill();
                 Assert.True(exited, "LPRCore did not exit");
                 Assert.Equal(0, p.ExitCode);
-                Assert.Matches("(?s)Trigger True,car,42.*<Plate>A</Plate>.*Trigger True,,-1.*<ImageData>3 bytes</ImageData><Plate>B</Plate>.*<ImageData>4 bytes</ImageData>", await output);
+                return await output;
             }
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task LPRCoreRunsTheSimulatorIntoAModuleUntilShutdown()
+        {
+            // B waits a second in its write rate after the queue is empty, and still arrives before
+            // the simulation finishes.
+            string output = await RunLPRCore("shutdown", Script("<Modifier xsi:type='ModifierWriteRate'><MaxWriteRate>2</MaxWriteRate></Modifier><Modifier xsi:type='ImageModifierSingle'><Plate>AQID</Plate><Overview>AQIDBA==</Overview></Modifier>",
+                    "<lpr:read><lpr:Plate>A</lpr:Plate><lpr:Class>car</lpr:Class><lpr:Speed>42.7</lpr:Speed></lpr:read><lpr:read><lpr:Plate>B</lpr:Plate></lpr:read>", false)
+                + "<OnCompletion>Shutdown</OnCompletion><JobCount>1</JobCount>");
+            Assert.Matches("(?s)Trigger True,car,42.*<Plate>A</Plate>.*Trigger True,,-1.*<ImageData>3 bytes</ImageData><Plate>B</Plate>.*<ImageData>4 bytes</ImageData>.*Simulation finished\\.", output);
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task LPRCoreRunsSeveralWorkersDrawingCameraImages()
+        {
+            // libgdiplus crashes when several threads draw text at once.
+            string output = await RunLPRCore("workers", Script("<Modifier xsi:type='ModifierPlateRandom' /><Modifier xsi:type='CameraAD3FG' />", string.Concat(Enumerable.Repeat("<lpr:read />", 40)), false)
+                + "<OnCompletion>Shutdown</OnCompletion><JobCount>4</JobCount>");
+            Assert.Equal(40, Regex.Matches(output, "<ImageData>\\d+ bytes jpeg 752x288</ImageData><Plate>").Count);
         }
     }
 }
