@@ -216,7 +216,8 @@ namespace XMPPLib
                 var SSLneg = new states.StateSSLServer()
                 {
                     RequireClientCert = RequireClientCertificate,
-                    ServerCert = iServerCertificate
+                    ServerCert = iServerCertificate,
+                    UseSSL = UseSSL
                 };
                 SSLneg.ValidationCallback += client.GetValidationCallback();
                 statehandlers.Add(SSLneg);
@@ -382,7 +383,7 @@ namespace XMPPLib
                     throw new StreamErrorException(MessageStreamError.StreamErrorSummarys.InternalServerError);
                 }
             }
-            catch (IOException) { throw new DisconnectedException(); }
+            catch (IOException) { client.Dispose(); throw new DisconnectedException(); }
             catch (Exception)
             {
                 client.SendDisconnectAndWait(true);
@@ -406,7 +407,8 @@ namespace XMPPLib
                 var SSLneg = new states.StateSSLServer()
                 {
                     RequireClientCert = false,
-                    ServerCert = iServerCertificate
+                    ServerCert = iServerCertificate,
+                    UseSSL = UseSSL
                 };
                 SSLneg.ValidationCallback += client.GetValidationCallback();
                 statehandlers.Add(SSLneg);
@@ -517,7 +519,7 @@ namespace XMPPLib
                     throw new StreamErrorException(MessageStreamError.StreamErrorSummarys.InternalServerError);
                 }
             }
-            catch (IOException) { throw new DisconnectedException(); }
+            catch (IOException) { client.Dispose(); throw new DisconnectedException(); }
             catch (Exception)
             {
                 client.SendDisconnectAndWait(true);

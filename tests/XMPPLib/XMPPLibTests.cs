@@ -7,8 +7,10 @@ using System.Net.Security;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Security.Authentication;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using XMPPLib;
 using XMPPLib.auth;
@@ -216,6 +218,141 @@ namespace Tests.XMPPLib
                     server.Stop();
                 }
             });
+        }
+
+        [Fact]
+        public void ServerRequiringTLSRefusesPlainLogin()
+        {
+            WithTimeout(() =>
+            {
+                int port;
+                XMPPServer server = StartServer(out port);
+                server.UseSSL = XMPPServer.SSLUses.Always;
+                try
+                {
+                    Task<XMPPClient> accept = Task.Run(() => server.Accept());
+                    XMPPClient client = NewClient(PASSWORD);
+                    var error = Catch<StreamErrorException>(() => client.Connect(new XMPPAddress("bob", "localhost", "desk"), "127.0.0.1", port, false, false));
+                    Assert.Equal(MessageStreamError.StreamErrorSummarys.NotAuthorized, error.ErrorSummary);
+                    Assert.Equal(MessageStreamError.StreamErrorSummarys.NotAuthorized, Catch<StreamErrorException>(() => accept.Wait()).ErrorSummary);
+                }
+                finally
+                {
+                    server.Stop();
+                }
+            });
+        }
+
+        /// <summary>
+        /// A mechanism's processor, created as the SASL states create it.
+        /// </summary>
+        private static AuthMethodProcessor Processor(string name)
+        {
+            return (AuthMethodProcessor)Activator.CreateInstance(typeof(XMPPServer).Assembly.GetType("XMPPLib.auth." + name));
+        }
+
+        private static XMPPClient ServerSide()
+        {
+            var peer = new XMPPClient();
+            peer.ValidateCredentials += (types, supplied) => new XMPPCredentialPlain() { Username = supplied.Username, Realm = supplied.Realm, Password = PASSWORD };
+            return peer;
+        }
+
+        private static string Base64(string text)
+        {
+            return Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
+        }
+
+        /// <summary>
+        /// RFC 5802's client proof and server signature for PASSWORD, worked out here.
+        /// </summary>
+        private static byte[] ScramProof(byte[] salt, int iterations, string authmessage, out byte[] serversignature)
+        {
+            byte[] salted = new Rfc2898DeriveBytes(PASSWORD, salt, iterations).GetBytes(20);
+            byte[] clientkey = new HMACSHA1(salted).ComputeHash(Encoding.UTF8.GetBytes("Client Key"));
+            byte[] message = Encoding.UTF8.GetBytes(authmessage);
+            serversignature = new HMACSHA1(new HMACSHA1(salted).ComputeHash(Encoding.UTF8.GetBytes("Server Key"))).ComputeHash(message);
+            byte[] signature = new HMACSHA1(SHA1.Create().ComputeHash(clientkey)).ComputeHash(message);
+            return clientkey.Select((b, i) => (byte)(b ^ signature[i])).ToArray();
+        }
+
+        [Fact]
+        public void ScramFollowsRFC5802OnBothSides()
+        {
+            // The client against a server worked out here: channel binding, proof, and the
+            // server's signature checked.
+            byte[] salt = Encoding.ASCII.GetBytes("0123456789abcdef");
+            AuthMethodProcessor scram = Processor("AuthSCRAM");
+            XMPPClient client = NewClient(PASSWORD);
+            string first = scram.Challenge(null, client, "localhost", false);
+            Assert.StartsWith("n,,n=bob@localhost,r=", first);
+            string serverfirst = "r=" + first.Substring(first.IndexOf(",r=") + 3) + "srv,s=" + Convert.ToBase64String(salt) + ",i=4096";
+            string bare = "c=biws," + serverfirst.Split(',')[0];
+            byte[] serversignature;
+            byte[] proof = ScramProof(salt, 4096, first.Substring(3) + "," + serverfirst + "," + bare, out serversignature);
+            Assert.Equal(bare + ",p=" + Convert.ToBase64String(proof), scram.Challenge(serverfirst, client, "localhost", false));
+            Assert.Throws<UnauthorizedAccessException>(() => scram.Challenge("v=" + Convert.ToBase64String(new byte[20]), client, "localhost", true));
+            Assert.Throws<UnauthorizedAccessException>(() => scram.Challenge("e=invalid-proof", client, "localhost", true));
+            Assert.Null(scram.Challenge("v=" + Convert.ToBase64String(serversignature), client, "localhost", true));
+
+            // The server against a client worked out here.
+            scram = Processor("AuthSCRAM");
+            XMPPClient peer = ServerSide();
+            bool complete;
+            string clientfirst = "n,,n=bob@localhost,r=abc";
+            serverfirst = scram.ChallengeResponse(clientfirst, peer, null, null, out complete);
+            Match m = Regex.Match(serverfirst, "^r=(abc[^,]+),s=([^,]+),i=(\\d+)$");
+            Assert.True(m.Success && !complete, serverfirst);
+            bare = "c=biws,r=" + m.Groups[1].Value;
+            proof = ScramProof(Convert.FromBase64String(m.Groups[2].Value), int.Parse(m.Groups[3].Value), clientfirst.Substring(3) + "," + serverfirst + "," + bare, out serversignature);
+            Assert.Equal("v=" + Convert.ToBase64String(serversignature), scram.ChallengeResponse(bare + ",p=" + Convert.ToBase64String(proof), peer, null, null, out complete));
+            Assert.True(complete);
+        }
+
+        [Fact]
+        public void DigestMD5AnswersStandardChallenges()
+        {
+            // An empty realm list, and qop given as a quoted list of options.
+            var server = new XMPPServer() { AuthenticationRealms = new string[0] };
+            XMPPClient peer = ServerSide(), client = NewClient(PASSWORD);
+            AuthMethodProcessor serverside = Processor("AuthMD5"), clientside = Processor("AuthMD5");
+            bool complete;
+            string challenge = Encoding.UTF8.GetString(Convert.FromBase64String(serverside.ChallengeResponse(null, peer, server, null, out complete)));
+            Assert.StartsWith("nonce=", challenge);
+            string response = Encoding.UTF8.GetString(Convert.FromBase64String(clientside.Challenge(Base64(challenge.Replace("qop=auth", "qop=\"auth,auth-int\"")), client, "localhost", false)));
+            Assert.Contains(",qop=auth,", response);
+            string success = serverside.ChallengeResponse(Base64(response), peer, server, null, out complete);
+            Assert.True(complete);
+
+            // rspauth as RFC 2831 gives it: the response digest with A2 = ":" digest-uri.
+            var fields = Regex.Matches(response, "([a-z-]+)=(?:\"([^\"]*)\"|([^,]*))").Cast<Match>().ToDictionary(f => f.Groups[1].Value, f => f.Groups[2].Value + f.Groups[3].Value);
+            using (MD5 md5 = MD5.Create())
+            {
+                Func<string, string> hex = text => AuthMethodAttribute.HexString(md5.ComputeHash(Encoding.UTF8.GetBytes(text)));
+                string a1 = AuthMethodAttribute.HexString(md5.ComputeHash(md5.ComputeHash(Encoding.UTF8.GetBytes("bob@localhost::" + PASSWORD)).Concat(Encoding.UTF8.GetBytes(":" + fields["nonce"] + ":" + fields["cnonce"])).ToArray()));
+                string rspauth = hex(a1 + ":" + fields["nonce"] + ":" + fields["nc"] + ":" + fields["cnonce"] + ":auth:" + hex(":" + fields["digest-uri"]));
+                Assert.Equal("rspauth=" + rspauth, Encoding.UTF8.GetString(Convert.FromBase64String(success)));
+            }
+            Assert.Null(clientside.Challenge(success, client, "localhost", true));
+        }
+
+        [Fact]
+        public void ConcurrentDigestMD5LoginsAllPass()
+        {
+            int refused = 0;
+            Parallel.For(0, 400, new ParallelOptions() { MaxDegreeOfParallelism = 4 }, n =>
+            {
+                AuthMethodProcessor serverside = Processor("AuthMD5"), clientside = Processor("AuthMD5");
+                XMPPClient peer = ServerSide(), client = NewClient(PASSWORD);
+                bool complete;
+                try
+                {
+                    string challenge = serverside.ChallengeResponse(null, peer, new XMPPServer(), null, out complete);
+                    serverside.ChallengeResponse(clientside.Challenge(challenge, client, "localhost", false), peer, new XMPPServer(), null, out complete);
+                }
+                catch (UnauthorizedAccessException) { System.Threading.Interlocked.Increment(ref refused); }
+            });
+            Assert.Equal(0, refused);
         }
 
         private const string HEADER = "<?xml version='1.0'?><stream:stream xmlns='jabber:client' xmlns:stream='http://etherx.jabber.org/streams' ";

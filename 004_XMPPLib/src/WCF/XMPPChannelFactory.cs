@@ -53,12 +53,12 @@ namespace XMPPLib.WCF
 
         protected override TChannel OnCreateChannel(System.ServiceModel.EndpointAddress remoteAddress, Uri via)
         {
-            TChannel channel = innerChannelFactory.CreateChannel(remoteAddress, via);
             // The address scheme must equal "net.xmpp", ignoring case.
             if (!String.Equals(remoteAddress.Uri.Scheme, _element.Scheme, StringComparison.InvariantCultureIgnoreCase))
             {
                 throw new ArgumentException(string.Format("The scheme {0} specified in address is not supported.", remoteAddress.Uri.Scheme), "remoteAddress");
             }
+            TChannel channel = innerChannelFactory.CreateChannel(remoteAddress, via);
             return (TChannel)(object)new XMPPChannel<TChannel>(this, channel);
         }
 
@@ -84,6 +84,18 @@ namespace XMPPLib.WCF
             TimeoutHelper timeoutHelper = new TimeoutHelper(timeout);
             base.OnClose(timeoutHelper.RemainingTime());
             innerChannelFactory.Close(timeoutHelper.RemainingTime());
+        }
+
+        protected override void OnEndClose(IAsyncResult result)
+        {
+            base.OnEndClose(result);
+            innerChannelFactory.Close();
+        }
+
+        protected override void OnAbort()
+        {
+            base.OnAbort();
+            innerChannelFactory.Abort();
         }
 
         protected override void OnClosed()

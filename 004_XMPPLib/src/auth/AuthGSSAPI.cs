@@ -23,7 +23,8 @@ namespace XMPPLib.auth
                 sspistream = new SSPIStream(cred.Username, hostname, SSPIStream.Mode.Outbound);
             }
 
-            return Convert.ToBase64String(sspistream.Authenticate(bincha, out complete));
+            byte[] ret = sspistream.Authenticate(bincha, out complete);
+            return ret != null ? Convert.ToBase64String(ret) : null;
         }
         public override string ChallengeResponse(string response, XMPPClient client, XMPPServer server, System.Security.Cryptography.X509Certificates.X509Certificate clientcert, out bool complete)
         {

@@ -23,7 +23,7 @@ namespace XMPPLib.auth
         /// </summary>
         private readonly Regex _csv = new Regex("(?<tag>[^=]+)=(?:(?<data>[^,\"]+)|(?:\"(?<data>[^\"]*)\")),?", RegexOptions.ExplicitCapture | RegexOptions.Compiled);
 
-        private static readonly MD5CryptoServiceProvider _md5 = new MD5CryptoServiceProvider();
+        private readonly MD5CryptoServiceProvider _md5 = new MD5CryptoServiceProvider();
 
         private static readonly RNGCryptoServiceProvider rand = new RNGCryptoServiceProvider();
         /// <summary>
@@ -64,7 +64,9 @@ namespace XMPPLib.auth
                         break;
 
                     case "qop":
-                        qop_value = par.Groups["data"].Value;
+                        // The server may offer several options; auth is taken when offered.
+                        string[] qop_options = par.Groups["data"].Value.Split(',');
+                        qop_value = qop_options.Contains("auth") ? "auth" : qop_options[0];
                         break;
 
                     case "maxbuf":
@@ -90,8 +92,8 @@ namespace XMPPLib.auth
                 // first 14 means the cnonce never carries padding.
                 string cnonce_value = Convert.ToBase64String(nonce_raw).Substring(0, 14);
 
-                // digest-uri value
-                string digesturi_value = "xmpp/" + cred.Realm;
+                // digest-uri value: the host the server names, else the credential's realm
+                string digesturi_value = "xmpp/" + (hostname ?? cred.Realm);
 
                 // Eight digits, zero padded. For example, the third call sends 00000003.
                 string nc_value = (++ChallengeCount).ToString().PadLeft(8, '0');
@@ -158,7 +160,8 @@ namespace XMPPLib.auth
         /// <summary>
         /// Server side. A null response starts the exchange and returns the challenge with complete
         /// false. Otherwise the digest is recomputed from the stored credential. A match sets the
-        /// remote address and complete true; anything else throws UnauthorizedAccessException.
+        /// remote address and complete true and returns rspauth; anything else throws
+        /// UnauthorizedAccessException.
         /// </summary>
         public override string ChallengeResponse(string response, XMPPClient client, XMPPServer server, X509Certificate clientcert, out bool complete)
         {
@@ -167,7 +170,7 @@ namespace XMPPLib.auth
                 // cork with no data, this is initial server challenge
                 string qop_value = "auth"; // auth is default
                 string maxbuf_value = "65536";
-                string charset_value = "iso-8859-1";
+                string charset_value = "utf-8";
 
                 byte[] nonce_raw = new byte[11];
                 rand.GetBytes(nonce_raw);
@@ -178,10 +181,10 @@ namespace XMPPLib.auth
                 complete = false;
 
                 // Each realm is quoted and joined with commas, followed by a comma before nonce.
-                // For example, realms a and b give realm="a",realm="b",nonce=... A null list
-                // leaves the realm part out.
+                // For example, realms a and b give realm="a",realm="b",nonce=... A null or empty
+                // list leaves the realm part out.
                 return Convert.ToBase64String(Encoding.UTF8.GetBytes(
-                    (server.AuthenticationRealms == null ? "" : string.Join(",", server.AuthenticationRealms.Select(s => "realm=\"" + s + "\"")) + ",")
+                    (server.AuthenticationRealms == null || server.AuthenticationRealms.Length == 0 ? "" : string.Join(",", server.AuthenticationRealms.Select(s => "realm=\"" + s + "\"")) + ",")
                     + "nonce=\"" + nonce_value + "\","
                     + "qop=" + qop_value + ","
                     + "maxbuf=" + maxbuf_value + ","
@@ -295,7 +298,10 @@ namespace XMPPLib.auth
                         // The authenticated username becomes the client's address.
                         client.RemoteAddress = (XMPPAddress)username;
                         complete = true;
-                        return null;
+                        // rspauth proves the server knows the secret too: A2 leaves out "AUTHENTICATE".
+                        byte[] rspauth_a2 = _md5.ComputeHash(Encoding.UTF8.GetBytes(":" + digesturi_value + (qop_value != "auth" ? ":00000000000000000000000000000000" : "")));
+                        byte[] rspauth = _md5.ComputeHash(Encoding.UTF8.GetBytes(AuthMethodAttribute.HexString(a1) + ":" + nonce_value + ":" + nc_value + ":" + cnonce_value + ":" + qop_value + ":" + AuthMethodAttribute.HexString(rspauth_a2)));
+                        return Convert.ToBase64String(Encoding.UTF8.GetBytes("rspauth=" + AuthMethodAttribute.HexString(rspauth)));
                     }
                 }
             }

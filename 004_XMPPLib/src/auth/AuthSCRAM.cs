@@ -16,7 +16,7 @@ namespace XMPPLib.auth
         private byte[] serverkey;
         private byte[] serverstoredkey;
 
-        private static readonly HashAlgorithm hash = new SHA1CryptoServiceProvider();
+        private readonly HashAlgorithm hash = new SHA1CryptoServiceProvider();
         private static readonly RNGCryptoServiceProvider rand = new RNGCryptoServiceProvider();
 
         public override string Challenge(string challenge, XMPPClient client, string hostname, bool complete)
@@ -41,6 +41,8 @@ namespace XMPPLib.auth
 
                 ClientFinalMessage clientfinal = new ClientFinalMessage();
                 clientfinal.nonce = serverfirst.nonce;
+                // The GS2 header of the first message: no channel binding, no authzid.
+                clientfinal.channel_binding = Encoding.UTF8.GetBytes("n,,");
                 AuthMessage += clientfinal.ToStringBare();
 
                 byte[] ClientKey;
@@ -98,7 +100,8 @@ namespace XMPPLib.auth
                 using (HMACSHA1 hmac = new HMACSHA1(serverkey))
                     ServerSignature = hmac.ComputeHash(Encoding.UTF8.GetBytes(AuthMessage));
 
-                bool verified = final.verifier.SequenceEqual(ServerSignature);
+                if (final.verifier == null || !final.verifier.SequenceEqual(ServerSignature))
+                    throw new UnauthorizedAccessException(final.verifier == null ? "Server error: " + final : "The server's signature does not match.");
 
                 return null;
             }            
@@ -132,6 +135,7 @@ namespace XMPPLib.auth
                     {
                         byte[] ServerKey = hmac.ComputeHash(Encoding.UTF8.GetBytes("Client Key"));
                         serverstoredkey = hash.ComputeHash(ServerKey);
+                        serverkey = hmac.ComputeHash(Encoding.UTF8.GetBytes("Server Key"));
                     }
                 }
                 else if (servercreds is common.XMPPCredentialServerKeysSCRAM)
@@ -140,6 +144,7 @@ namespace XMPPLib.auth
                     i = ((common.XMPPCredentialServerKeysSCRAM)servercreds).IterationCount;
 
                     serverstoredkey = ((common.XMPPCredentialServerKeysSCRAM)servercreds).StoredKey;
+                    serverkey = ((common.XMPPCredentialServerKeysSCRAM)servercreds).ServerKey;
                 }
                 else if (servercreds is common.XMPPCredentialPlain)
                 {
@@ -150,6 +155,7 @@ namespace XMPPLib.auth
                     {
                         byte[] ServerKey = hmac.ComputeHash(Encoding.UTF8.GetBytes("Client Key"));
                         serverstoredkey = hash.ComputeHash(ServerKey);
+                        serverkey = hmac.ComputeHash(Encoding.UTF8.GetBytes("Server Key"));
                     }
                 }
                 else
@@ -181,7 +187,7 @@ namespace XMPPLib.auth
                     throw new UnauthorizedAccessException();
 
                 byte[] ServerSignature;
-                using (HMACSHA1 hmac = new HMACSHA1(serverstoredkey))
+                using (HMACSHA1 hmac = new HMACSHA1(serverkey))
                     ServerSignature = hmac.ComputeHash(Encoding.UTF8.GetBytes(AuthMessage));
 
                 ServerFinalMessage serverfinal = new ServerFinalMessage();
@@ -220,10 +226,15 @@ namespace XMPPLib.auth
             U[salt.Length + 1] = 0;
             U[salt.Length + 2] = 0;
             U[salt.Length + 3] = 1;
+            byte[] ret = new byte[20];
             using (HMAC hmac = new HMACSHA1(str))
                 for (int i = 0; i < iteration_count; i++)
+                {
                     U = hmac.ComputeHash(U);
-            return U;
+                    for (int j = 0; j < ret.Length; j++)
+                        ret[j] ^= U[j];
+                }
+            return ret;
         }
 
 
@@ -279,7 +290,7 @@ namespace XMPPLib.auth
                 ClientFirstMessage ret = new ClientFirstMessage() { gs2_cbind_flag = (gs2_cbind_flag_type)Enum.Parse(typeof(gs2_cbind_flag_type), m.Groups["gs2_cbind_flag"].Value) };
                 ret.cb_name = ret.gs2_cbind_flag == gs2_cbind_flag_type.p ? m.Groups["cb_name"].Value : null;
                 ret.authzid = m.Groups["authzid"].Success ? SASLunprep(m.Groups["authzid"].Value) : null;
-                ret.username = m.Groups["username"].Value;
+                ret.username = SASLunprep(m.Groups["username"].Value);
                 ret.nonce = m.Groups["nonce"].Value;
                 ret.reserved_mext = m.Groups["reserved_mext"].Success ? m.Groups["reserved_mext"].Value : null;
                 return ret;
@@ -385,9 +396,10 @@ namespace XMPPLib.auth
                 ServerFinalMessage ret = new ServerFinalMessage();
                 if (m.Groups["server_error"].Success)
                 {
-                    if (!Enum.TryParse(m.Groups["server_error"].Value, out ret.server_error_value))
+                    if (!Enum.TryParse(m.Groups["server_error"].Value.Replace("-", "_"), out ret.server_error_value))
                     {
                         ret.server_error_value = server_error_value_type.custom;
+                        ret.custom_error = m.Groups["server_error"].Value;
                     }
                 }
                 else

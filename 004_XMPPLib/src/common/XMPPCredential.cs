@@ -68,13 +68,14 @@ namespace XMPPLib.common
     }
 
     /// <summary>
-    /// SCRAM server side: the stored key made with Salt and IterationCount.
+    /// SCRAM server side: the stored and server keys made with Salt and IterationCount.
     /// </summary>
     public class XMPPCredentialServerKeysSCRAM : XMPPCredential
     {
         public byte[] Salt { get; set; }
         public int IterationCount { get; set; } = 4096;
         public byte[] StoredKey { get; set; }
+        public byte[] ServerKey { get; set; }
     }
 
     /// <summary>

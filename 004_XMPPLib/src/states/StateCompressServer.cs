@@ -28,9 +28,6 @@ namespace XMPPLib.states
                 if (match.Any())
                 {
                     currentmethod = (StateCompressClient.CompressMethods)Enum.Parse(typeof(StateCompressClient.CompressMethods), (message as MessageCompress).Method);
-                    client.stream.Write(new MessageCompressed());
-                    compressstate = CompressState.Compressed;
-
                     try
                     {
                         Stream newstream;
@@ -44,6 +41,8 @@ namespace XMPPLib.states
                         {
                             throw new InvalidOperationException("Chosen compress method is not supported.");
                         }
+                        client.stream.Write(new MessageCompressed());
+                        compressstate = CompressState.Compressed;
                         client.stream.ResetStream(newstream);
                     }
                     catch (Exception)

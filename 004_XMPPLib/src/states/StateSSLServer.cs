@@ -51,10 +51,10 @@ namespace XMPPLib.states
                     sslstate = SSLState.SSL;
                     throw new ResetStreamException();
                 }
-                else
-                {
-                    if (UseSSL == XMPPServer.SSLUses.Always) throw new AccessViolationException("SSL/TLS is required on this server and the client did not present.");
-                }
+            }
+            else
+            {
+                if (sslstate != SSLState.SSL && UseSSL == XMPPServer.SSLUses.Always) throw new AccessViolationException("SSL/TLS is required on this server and the client did not present.");
 
                 if (message is MessageTLSFailure)
                 {
