@@ -86,12 +86,6 @@ namespace XMPPLib.WCF
             innerChannelFactory.Close(timeoutHelper.RemainingTime());
         }
 
-        protected override void OnEndClose(IAsyncResult result)
-        {
-            base.OnEndClose(result);
-            innerChannelFactory.Close();
-        }
-
         protected override void OnAbort()
         {
             base.OnAbort();
