@@ -431,7 +431,7 @@ namespace LPRCore.Simulator.Devices
 
 		private void DataRecieved()
 		{
-			while (client == null || !(client.Connected) && (State == States.Ready || State == States.Running))
+			while ((client == null || !(client.Connected)) && (State == States.Ready || State == States.Running))
 			{
 				try
 				{

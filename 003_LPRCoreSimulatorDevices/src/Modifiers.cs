@@ -473,10 +473,6 @@ namespace LPRCore.Simulator.Devices
                     // empty array.
                     read.OverviewImages = Enumerable.Range(0, OverviewCount).Select(i => new Snapshot(GetOverviewImage(read))).ToArray();
                 }
-                else
-                {
-                    read.OverviewImages = new Snapshot[0];
-                }
             }
         }
     }
@@ -692,11 +688,13 @@ namespace LPRCore.Simulator.Devices
             using (Image overview = new Bitmap(752, 288))
             {
                 using (Graphics g = Graphics.FromImage(overview))
+                using (Font font = new Font(FontFamily.GenericSansSerif, 12))
+                using (Pen pen = new Pen(Brushes.Yellow, 3))
                 {
-                    g.DrawString("LPR emulator generated color image for plate " + read.Plate + ".", new Font(FontFamily.GenericSansSerif, 12), Brushes.White, new PointF(3, 3));
-                    g.DrawLine(new Pen(Brushes.Yellow, 3), x1Init / 2, y1Init, 747, 278);
-                    g.DrawLine(new Pen(Brushes.Yellow, 3), x1Init / 2, 278, 747, y1Init);
-                    g.DrawRectangle(new Pen(Brushes.Yellow, 3), x1Init / 2, y1Init, 742, 218);
+                    g.DrawString("LPR emulator generated color image for plate " + read.Plate + ".", font, Brushes.White, new PointF(3, 3));
+                    g.DrawLine(pen, x1Init / 2, y1Init, 747, 278);
+                    g.DrawLine(pen, x1Init / 2, 278, 747, y1Init);
+                    g.DrawRectangle(pen, x1Init / 2, y1Init, 742, 218);
                 }
                 using (MemoryStream ms = new MemoryStream())
                 {
@@ -718,9 +716,10 @@ namespace LPRCore.Simulator.Devices
             using (Image img = new Bitmap(x, y))
             {
                 using (Graphics g = System.Drawing.Graphics.FromImage(img))
+                using (Font font = new Font(FontFamily.GenericSansSerif, 12))
+                using (Font f = new Font(FontFamily.GenericSansSerif, 50, FontStyle.Bold))
                 {
-                    g.DrawString("LPR emulator generated BW image for plate " + read.Plate + ".", new Font(FontFamily.GenericSansSerif, 12), Brushes.White, new PointF(3, 3));
-                    Font f = new Font(FontFamily.GenericSansSerif, 50, FontStyle.Bold);
+                    g.DrawString("LPR emulator generated BW image for plate " + read.Plate + ".", font, Brushes.White, new PointF(3, 3));
                     SizeF size = g.MeasureString(read.Plate, f);
                     int realWidth = width;
                     // The white plate box is widened when the rendered text plus 4 px of margin
@@ -800,8 +799,9 @@ namespace LPRCore.Simulator.Devices
             using (Image img = new Bitmap(ImageOverviewWidth, ImageOverviewHeight))
             {
                 using (Graphics g = System.Drawing.Graphics.FromImage(img))
+                using (Font font = new Font(FontFamily.GenericSansSerif, 12))
                 {
-                    g.DrawString("LPR emulator generated image.", new Font(FontFamily.GenericSansSerif, 12), Brushes.White, new PointF(3, 3));
+                    g.DrawString("LPR emulator generated image.", font, Brushes.White, new PointF(3, 3));
                     // The colour of the lines depends on the local wall-clock day and not on
                     // simulated time.
                     using (var pen = new Pen(DateTime.Now.DayOfWeek == DayOfWeek.Friday ? Brushes.Orange : Brushes.Aqua, 3))

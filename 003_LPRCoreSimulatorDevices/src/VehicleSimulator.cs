@@ -101,7 +101,7 @@ namespace LPRCore.Simulator.Devices
             // Set after modifiers run so it follows any start date they chose; the clock begins
             // one second after the start.
             simNowSecond = simStartDate.AddSeconds(1);
-            filecount = 0;
+            Interlocked.Exchange(ref filecount, 0);
         }
 
         protected override void StopThreads()
