@@ -114,7 +114,7 @@ namespace LPRCore
                     {
                         TimeStamp = loggingEvent.TimeStamp,
                         Source = loggingEvent.LoggerName,
-                        Description = ScrubInvalidXMLChars(loggingEvent.MessageObject.ToString()),
+                        Description = ScrubInvalidXMLChars(Convert.ToString(loggingEvent.MessageObject)),
                         Level = ToEventTypeEnum(loggingEvent.Level)
                     });
                 }

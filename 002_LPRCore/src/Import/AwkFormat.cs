@@ -83,9 +83,9 @@ namespace LPRCore.Import
 				// Output is decoded as windows-1252, matching the encoding used to write the
 				// process input.
 				AwkProcess.StartInfo.StandardOutputEncoding = Encoding.GetEncoding("windows-1252");
+				AwkProcess.Start();
 				try
 				{
-					AwkProcess.Start();
 					CancellationTokenSource cancel = new CancellationTokenSource();
 					// Input is fed on a separate task so that writing to stdin and reading from
 					// stdout happen at the same time. Writing all input first could block once the
@@ -137,6 +137,7 @@ namespace LPRCore.Import
 					// Awk gets up to 3000 ms to exit by itself before it is killed.
 					if (AwkProcess != null && !AwkProcess.HasExited && !AwkProcess.WaitForExit(3000))
 						AwkProcess.Kill();
+					AwkProcess.Dispose();
 				}
 			}
 			finally

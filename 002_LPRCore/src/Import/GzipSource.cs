@@ -45,18 +45,19 @@ namespace LPRCore.Import
 						// next one.
 						if (!sources.MoveNext()) break;
 					}
-					catch { continue; }
-					// Each archive is copied to a temporary file so that ZipFile.Read can open it
-					// by path.
+					catch (Exception e) { readexceptions.Add(e); continue; }
 					string tempfilename = Importer.GetTempFileName();
-					using (FileStream tempfile = File.Open(tempfilename, FileMode.Create))
-						sources.Current.CopyTo(tempfile);
 					ZipFile source = null;
 					Stream reader = null;
 					try
 					{
 						try
 						{
+							// Each archive is copied to a temporary file so that ZipFile.Read can open
+							// it by path; the source stream is closed once copied, as GZProcessor does.
+							using (Stream current = sources.Current)
+							using (FileStream tempfile = File.Open(tempfilename, FileMode.Create))
+								current.CopyTo(tempfile);
 							source = ZipFile.Read(tempfilename);
 							// Only the first entry matching CompressionPath is used. If nothing
 							// matches, First throws, and that error is recorded for this archive.
