@@ -340,6 +340,7 @@ namespace Tests.XMPPLib
         public void ConcurrentDigestMD5LoginsAllPass()
         {
             int refused = 0;
+            var server = new XMPPServer();
             Parallel.For(0, 400, new ParallelOptions() { MaxDegreeOfParallelism = 4 }, n =>
             {
                 AuthMethodProcessor serverside = Processor("AuthMD5"), clientside = Processor("AuthMD5");
@@ -347,8 +348,8 @@ namespace Tests.XMPPLib
                 bool complete;
                 try
                 {
-                    string challenge = serverside.ChallengeResponse(null, peer, new XMPPServer(), null, out complete);
-                    serverside.ChallengeResponse(clientside.Challenge(challenge, client, "localhost", false), peer, new XMPPServer(), null, out complete);
+                    string challenge = serverside.ChallengeResponse(null, peer, server, null, out complete);
+                    serverside.ChallengeResponse(clientside.Challenge(challenge, client, "localhost", false), peer, server, null, out complete);
                 }
                 catch (UnauthorizedAccessException) { System.Threading.Interlocked.Increment(ref refused); }
             });
