@@ -66,7 +66,6 @@ namespace LPRCore.Import
 								reader = zitem.OpenReader();
 							else
 								reader = zitem.OpenReader(FilePassword);
-							long size = zitem.UncompressedSize;
 						}
 						catch (Exception e)
 						{
