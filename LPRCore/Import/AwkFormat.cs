@@ -116,8 +116,8 @@ namespace LPRCore.Import
 						{
 							//	Parse the results of the Awk conversion.
 							using (StreamReader stdOutReader = AwkProcess.StandardOutput)
-								foreach (Dictionary<string, object> obj in base.Execute(stdOutReader))
-									yield return obj;
+								foreach (Dictionary<string, object> fields in base.Execute(stdOutReader))
+									yield return fields;
 						}
 						finally
 						{
