@@ -464,18 +464,18 @@ namespace LPRCore.Properties
         /// </summary>
         protected virtual void SetAndNotify<T>(String propertyName, ref T variable, T value)
         {
-            bool notChanged = false;
+            bool changed = false;
             if (variable == null)
             {
-                notChanged = value != null;
+                changed = value != null;
             }
             else
             {
                 // Equality is decided by the stored value's Equals, not by reference.
-                notChanged = !variable.Equals(value);
+                changed = !variable.Equals(value);
             }
 
-            if (notChanged)
+            if (changed)
             {
                 variable = value;
                 RaisePropertyChangedEvent(propertyName);
