@@ -298,8 +298,8 @@ namespace LPRCore.Properties
         [XmlElement("PlateClassId")]
         public int? PlateClassId
         {
-            get { return iPlateClassid; }
-            set { SetAndNotify("PlateClassId", ref iPlateClassid, value); }
+            get { return iPlateClassId; }
+            set { SetAndNotify("PlateClassId", ref iPlateClassId, value); }
         }
 
         /// <summary>
@@ -316,7 +316,7 @@ namespace LPRCore.Properties
             }
         }
 
-        private int? iPlateClassid;
+        private int? iPlateClassId;
 
         /// <summary>
         /// String value of notes added by the user entering this hot list item.
