@@ -58,7 +58,7 @@ namespace LPRCore
                         {
                             // Surrogate halves (0xD800-0xDFFF) and 0xFFFE/0xFFFF land here and get
                             // masked, so a valid surrogate pair is masked too.
-                            if (input[i] < 57344 || input[i] > 65533) //Unicode code points in the following ranges: U+E000 to U+FFFD |#x10000-#x10FFFF excluded because the .net string object only goes up to 0xD7FF.
+                            if (input[i] < 0xE000 || input[i] > 0xFFFD) //Unicode code points in the following ranges: U+E000 to U+FFFD |#x10000-#x10FFFF excluded because the .net string object only goes up to 0xD7FF.
                             {
                                 if (output == null) output = new StringBuilder(input); //if this is the first character to be removed create the string builder
                                 output.Replace(input[i], ' ', i, 1); //mask instead of remove
