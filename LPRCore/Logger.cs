@@ -87,7 +87,7 @@ namespace LPRCore
             private ReusableStringWriter writer;
             private ILayout Layout { get; set; }
             protected AsyncAppender Appender = new AsyncAppender();
-            private OutputPin LogPin = new OutputPin();
+            private OutputPin LogPin;
             public Logger4net(OutputPin LogPin)
             {
                 this.LogPin = LogPin;
