@@ -598,8 +598,6 @@ namespace LPRCore.Simulator.Devices
 
 			using (MemoryStream ms = new MemoryStream(braodcastbuffer, 74, braodcastbuffer.Length - 74))
 			{
-				XmlSerializer x = infoserializer;
-				MemoryStream memoryStream = ms;
 				LPRInterfaceZeroConf.CameraXML o = new LPRInterfaceZeroConf.CameraXML()
 				{
 					Version = "0.1",
@@ -638,7 +636,7 @@ namespace LPRCore.Simulator.Devices
 						} },
 					}
 				};
-				x.Serialize(memoryStream, o, ns);
+				infoserializer.Serialize(ms, o, ns);
 
 				pos = 74 + (int)ms.Position;
 			}
