@@ -744,7 +744,7 @@ namespace LPRCore.Simulator.Devices
                     // The box is centred on the image. Integer halving can shift it by one pixel
                     // relative to the float-centred text.
                     g.FillRectangle(Brushes.White, new Rectangle(x2 - (realWidth / 2), y2 - (height / 2), realWidth, height));
-                    g.DrawString(read.Plate, f, Brushes.Black, new PointF((float)(x2 - size.Width / 2), (float)(y2 - size.Height / 2)));
+                    g.DrawString(read.Plate, f, Brushes.Black, new PointF(x2 - size.Width / 2, y2 - size.Height / 2));
                 }
                 using (MemoryStream ms = new MemoryStream())
                 {

@@ -342,7 +342,7 @@ namespace LPRCore.Simulator.Devices
                         // IDs.
                         if (item.OverviewImages != null) foreach (var i in item.OverviewImages) { i.ID = Guid.NewGuid(); }
                         // Speed is sent as -1 when the read has none.
-                        Trigger.Invoke(true, ((Snapshot)item).Class, (item.Speed != null) ? (int)item.Speed.Value : -1);
+                        Trigger.Invoke(true, item.Class, (item.Speed != null) ? (int)item.Speed.Value : -1);
                     }
                     Plates.Invoke(input.Item2);
                     Interlocked.Decrement(ref pending);
