@@ -205,7 +205,7 @@ namespace LPRCore.Simulator.Devices
                 {
                     var dt = read.TimeStamp.LocalDateTime + clockoffset;
 
-                    ushort ticks = (ushort)(dt.Ticks / 10000L);
+                    ushort ticks = (ushort)(dt.Ticks / TimeSpan.TicksPerMillisecond);
 
                     if (on)
                     {
@@ -462,7 +462,7 @@ namespace LPRCore.Simulator.Devices
 			}
 			catch (SocketException se)
 			{
-				if (se.ErrorCode == 10004 && (State != States.Ready && State != States.Running))
+				if (se.ErrorCode == (int)SocketError.Interrupted && (State != States.Ready && State != States.Running))
 					return;
 
 				if (se.SocketErrorCode == SocketError.ConnectionReset || se.SocketErrorCode == SocketError.ConnectionAborted)
@@ -584,7 +584,7 @@ namespace LPRCore.Simulator.Devices
 			}
 			catch (SocketException se)
 			{
-				if (se.ErrorCode == 10004 && (State != States.Ready && State != States.Running))
+				if (se.ErrorCode == (int)SocketError.Interrupted && (State != States.Ready && State != States.Running))
 					return;
 				throw;
 			}
