@@ -598,7 +598,7 @@ namespace LPRCore.Simulator.Devices
 
 			using (MemoryStream ms = new MemoryStream(braodcastbuffer, 74, braodcastbuffer.Length - 74))
 			{
-				LPRInterfaceZeroConf.CameraXML o = new LPRInterfaceZeroConf.CameraXML()
+				LPRInterfaceZeroConf.CameraXML info = new LPRInterfaceZeroConf.CameraXML()
 				{
 					Version = "0.1",
 					Groups = new[] {
@@ -636,7 +636,7 @@ namespace LPRCore.Simulator.Devices
 						} },
 					}
 				};
-				infoserializer.Serialize(ms, o, ns);
+				infoserializer.Serialize(ms, info, ns);
 
 				pos = 74 + (int)ms.Position;
 			}

@@ -142,16 +142,16 @@ namespace LPRCore.Simulator.Devices
             {
                 // Interlocked.Increment lets several simulator threads draw sites concurrently
                 // without two of them reading the same counter value.
-                int _i = System.Threading.Interlocked.Increment(ref i);
+                int selected = System.Threading.Interlocked.Increment(ref i);
                 // With repeating off, the list ends once the counter reaches the number of sites,
                 // and the caller gets EndOfStreamException instead of a wrapped index.
-                if (!iRepeatItems && _i >= iSites.Count)
+                if (!iRepeatItems && selected >= iSites.Count)
                 {
                     throw new EndOfStreamException();
                 }
                 // The cast to uint keeps the index non-negative once the counter wraps past
                 // int.MaxValue. For example, with 3 sites a counter of 7 selects index 1.
-                return iSites[(int)((uint)_i % iSites.Count)];
+                return iSites[(int)((uint)selected % iSites.Count)];
             }
         }
 
@@ -233,12 +233,12 @@ namespace LPRCore.Simulator.Devices
             }
             else
             {
-                int _i = System.Threading.Interlocked.Increment(ref i);
-                if (!iRepeatItems && _i >= iSites.Count)
+                int selected = System.Threading.Interlocked.Increment(ref i);
+                if (!iRepeatItems && selected >= iSites.Count)
                 {
                     throw new EndOfStreamException();
                 }
-                return iSites[(int)((uint)_i % iSites.Count)];
+                return iSites[(int)((uint)selected % iSites.Count)];
             }
         }
     }
@@ -319,14 +319,14 @@ namespace LPRCore.Simulator.Devices
             }
             else
             {
-                int _i = System.Threading.Interlocked.Increment(ref i);
-                if (!iRepeatItems && _i >= iGPSes.Count)
+                int selected = System.Threading.Interlocked.Increment(ref i);
+                if (!iRepeatItems && selected >= iGPSes.Count)
                 {
                     throw new EndOfStreamException();
                 }
                 return new GpsInformation()
                 {
-                    Position = iGPSes[(int)((uint)_i % iGPSes.Count)],
+                    Position = iGPSes[(int)((uint)selected % iGPSes.Count)],
                     TimeStamp = now,
                 };
             }

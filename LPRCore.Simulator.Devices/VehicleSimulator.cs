@@ -250,9 +250,9 @@ namespace LPRCore.Simulator.Devices
                             }
                             // Items are cloned so workers can stamp IDs and times without changing
                             // the script's templates.
-                            var o = iScripts[scriptindex].Items[index++].Clone() as IDableObject;
+                            var item = iScripts[scriptindex].Items[index++].Clone() as IDableObject;
                             Interlocked.Increment(ref pending);
-                            outputQueue.Add(new Tuple<Script, IDableObject>(iScripts[scriptindex], o));
+                            outputQueue.Add(new Tuple<Script, IDableObject>(iScripts[scriptindex], item));
                         }
 
                         // Any satisfied maximum advances the clock one more second within this
