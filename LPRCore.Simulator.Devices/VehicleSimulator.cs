@@ -218,7 +218,7 @@ namespace LPRCore.Simulator.Devices
                     Console.WriteLine($"{r1:o},{simNowSecond:o},{SimCount:0.000},{RealCount:0.000},{capcount-previousCount:0}");
                     previousCount = capcount;
                     var r2 = r1 + TimeSpan.FromSeconds(1);
-                    while (((!IsStopping) && (r2 > DateTime.Now)))
+                    while (!IsStopping && r2 > DateTime.Now)
                     {
                         // Tops the queue up to full once per pass, so workers that keep up do
                         // not hold the clock still; Add may still block if workers fall behind.
