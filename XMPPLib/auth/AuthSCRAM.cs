@@ -124,24 +124,24 @@ namespace XMPPLib.auth
                 });
 
                 byte[] salt;
-                int i = 4096;
+                int iteration_count = 4096;
                 if (servercreds is common.XMPPCredentialServerHashSCRAM)
                 {
-                    byte[] StoredKey = ((common.XMPPCredentialServerHashSCRAM)servercreds).PasswordHash;
+                    byte[] SaltedPassword = ((common.XMPPCredentialServerHashSCRAM)servercreds).PasswordHash;
                     salt = ((common.XMPPCredentialServerHashSCRAM)servercreds).Salt ?? new byte[0];
-                    i = ((common.XMPPCredentialServerHashSCRAM)servercreds).IterationCount;
+                    iteration_count = ((common.XMPPCredentialServerHashSCRAM)servercreds).IterationCount;
 
-                    using (HMACSHA1 hmac = new HMACSHA1(StoredKey))
+                    using (HMACSHA1 hmac = new HMACSHA1(SaltedPassword))
                     {
-                        byte[] ServerKey = hmac.ComputeHash(Encoding.UTF8.GetBytes("Client Key"));
-                        serverstoredkey = hash.ComputeHash(ServerKey);
+                        byte[] ClientKey = hmac.ComputeHash(Encoding.UTF8.GetBytes("Client Key"));
+                        serverstoredkey = hash.ComputeHash(ClientKey);
                         serverkey = hmac.ComputeHash(Encoding.UTF8.GetBytes("Server Key"));
                     }
                 }
                 else if (servercreds is common.XMPPCredentialServerKeysSCRAM)
                 {
                     salt = ((common.XMPPCredentialServerKeysSCRAM)servercreds).Salt ?? new byte[0];
-                    i = ((common.XMPPCredentialServerKeysSCRAM)servercreds).IterationCount;
+                    iteration_count = ((common.XMPPCredentialServerKeysSCRAM)servercreds).IterationCount;
 
                     serverstoredkey = ((common.XMPPCredentialServerKeysSCRAM)servercreds).StoredKey;
                     serverkey = ((common.XMPPCredentialServerKeysSCRAM)servercreds).ServerKey;
@@ -151,10 +151,10 @@ namespace XMPPLib.auth
                     salt = new byte[64];
                     rand.GetBytes(salt);
 
-                    using (HMACSHA1 hmac = new HMACSHA1(Hi(Encoding.UTF8.GetBytes(((common.XMPPCredentialPlain)servercreds).Password), salt, i)))
+                    using (HMACSHA1 hmac = new HMACSHA1(Hi(Encoding.UTF8.GetBytes(((common.XMPPCredentialPlain)servercreds).Password), salt, iteration_count)))
                     {
-                        byte[] ServerKey = hmac.ComputeHash(Encoding.UTF8.GetBytes("Client Key"));
-                        serverstoredkey = hash.ComputeHash(ServerKey);
+                        byte[] ClientKey = hmac.ComputeHash(Encoding.UTF8.GetBytes("Client Key"));
+                        serverstoredkey = hash.ComputeHash(ClientKey);
                         serverkey = hmac.ComputeHash(Encoding.UTF8.GetBytes("Server Key"));
                     }
                 }
@@ -163,7 +163,7 @@ namespace XMPPLib.auth
 
                 ServerFirstMessage serverfirst = new ServerFirstMessage();
                 serverfirst.salt = salt;
-                serverfirst.iteration_count = i;
+                serverfirst.iteration_count = iteration_count;
                 serverfirst.nonce = clientfirst.nonce + RandomPrintableASCII(24);
 
                 AuthMessage += serverfirst.ToString() + ",";
