@@ -249,8 +249,7 @@ namespace XMPPLib.auth
             {
                 if (value.Replace("=2C", string.Empty).Replace("=3D", string.Empty).Contains("="))
                     throw new FormatException("Value must not contain '=' that is not followed by '2C' or '3D'.");
-                string ret = value.Replace("=2C", ",").Replace("=3D", "=");
-                return ret;
+                return value.Replace("=2C", ",").Replace("=3D", "=");
             }
         }
 
