@@ -43,10 +43,10 @@ namespace XMPPLib.WCF
         /// </summary>
         public override T GetProperty<T>()
         {
-            T messageEncoderProperty = base.GetProperty<T>();
-            if (messageEncoderProperty != null)
+            T property = base.GetProperty<T>();
+            if (property != null)
             {
-                return messageEncoderProperty;
+                return property;
             }
             return innerChannelFactory.GetProperty<T>();
         }

@@ -36,8 +36,8 @@ namespace XMPPLib.WCF
 
         public override T GetProperty<T>()
         {
-            var temp = base.GetProperty<T>();
-            if (temp != null) return temp;
+            var property = base.GetProperty<T>();
+            if (property != null) return property;
             return innerChannelListener.GetProperty<T>();
         }
         private void Shutdown()
@@ -57,22 +57,22 @@ namespace XMPPLib.WCF
 
         protected override TChannel OnEndAcceptChannel(IAsyncResult result)
         {
-            var temp = innerChannelListener.EndAcceptChannel(result);
-            if (temp == null)
+            var channel = innerChannelListener.EndAcceptChannel(result);
+            if (channel == null)
             {
                 return default(TChannel);
             }
-            return (TChannel)(object)new XMPPChannel<TChannel>(this, temp);
+            return (TChannel)(object)new XMPPChannel<TChannel>(this, channel);
         }
 
         protected override TChannel OnAcceptChannel(TimeSpan timeout)
         {
-            var temp = innerChannelListener.AcceptChannel(timeout);
-            if (temp == null)
+            var channel = innerChannelListener.AcceptChannel(timeout);
+            if (channel == null)
             {
                 return default(TChannel);
             }
-            return (TChannel)(object)new XMPPChannel<TChannel>(this, temp);
+            return (TChannel)(object)new XMPPChannel<TChannel>(this, channel);
         }
 
         protected override IAsyncResult OnBeginClose(TimeSpan timeout, AsyncCallback callback, object state)
