@@ -34,7 +34,7 @@ namespace XMPPLib.WCF
             onInnerFactoryFaulted = new EventHandler(OnInnerFactoryFaulted);
             innerChannelFactory.Faulted += onInnerFactoryFaulted;
 
-            this._element = element;
+            _element = element;
             _context = context;
         }
 

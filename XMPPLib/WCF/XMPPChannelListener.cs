@@ -127,7 +127,7 @@ namespace XMPPLib.WCF
 
         private void OnInnerListenerFaulted(object sender, EventArgs e)
         {
-            this.Fault();
+            Fault();
         }
     }
 }
