@@ -181,7 +181,7 @@ namespace XMPPLib
                 { //Socket was closed
                     throw;
                 }
-                catch (Exception e) when (e is OperationCanceledException)
+                catch (OperationCanceledException)
                 {
                     throw;
                 }
