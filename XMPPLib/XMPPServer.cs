@@ -177,7 +177,7 @@ namespace XMPPLib
                     client.socket.NoDelay = !UseNagleAlgorithm;
                     XMPPClient.SetKeepAliveValues(client.socket, true, 15000u, 15000u);
                 }
-                catch (SocketException e) when (e.ErrorCode == 10004) // WSACancelBlockingCall
+                catch (SocketException e) when (e.ErrorCode == (int)SocketError.Interrupted) // WSACancelBlockingCall
                 { //Socket was closed
                     throw;
                 }
